@@ -107,7 +107,9 @@ internal static class Setup
  }
  static void Shortcut(string lnk,string target,string workdir)
  {
-  var type=Type.GetTypeFromProgID("WScript.Shell"); var shell=Activator.CreateInstance(type);
+  // Mono has no COM: there the stand-in from stubs/ is loaded by name instead.
+  Type type; try{type=Type.GetTypeFromProgID("WScript.Shell");}catch(NotImplementedException){type=Type.GetType("WScript.Shell, WScript",true);}
+  var shell=Activator.CreateInstance(type);
   var item=type.InvokeMember("CreateShortcut",BindingFlags.InvokeMethod,null,shell,new object[]{lnk});
   var t=item.GetType();
   t.InvokeMember("TargetPath",BindingFlags.SetProperty,null,item,new object[]{target});
