@@ -27,6 +27,9 @@ internal static class Setup
   foreach(var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(ExeName)))
    try{ if(p.MainModule.FileName.StartsWith(dir,StringComparison.OrdinalIgnoreCase))throw new Exception("Bitte schließe zuerst den RALLANO Launcher.");}
    catch(Win32Exception){}
+  // As in the wizard, a non-empty folder is replaced only if it already holds the launcher: the
+  // moves below delete everything in it, and a silent install skips the wizard's check.
+  if(Directory.Exists(dir)&&Directory.GetFileSystemEntries(dir).Length>0&&!File.Exists(Path.Combine(dir,ExeName)))throw new Exception("Dieser Ordner enthält andere Dateien. Bitte einen leeren Ordner auswählen.");
   string parent=Path.GetDirectoryName(dir); Directory.CreateDirectory(parent);
   // Extraction goes to a sibling folder first. Leftovers from an aborted earlier run are removed
   // so the moves below start clean.

@@ -47,13 +47,17 @@ public class SetupTests:IDisposable
   Assert.Equal('"'+dir+"/uninstall.exe\" /uninstall /S",Value("QuietUninstallString"));
   Assert.False(File.Exists(Lnk(home))); Assert.False(File.Exists(Lnk(home+"/Desktop")));
  }
- [Fact] public void UpdateInPlaceReplacesTheOldTreeAndLeavesNoSiblings()
+ [Fact] public void UpdateInPlaceReplacesTheOldTreeButNotAForeignFolder()
  {
   string dir=Path.Combine(home,"x");
   Assert.Equal(0,Setup("/S","/noshortcuts","/norun","/D="+dir)); File.WriteAllText(Path.Combine(dir,"stale.txt"),"");
   Assert.Equal(0,Setup("/S","/noshortcuts","/norun","/D="+dir));
   Assert.True(File.Exists(Path.Combine(dir,"RALLANO Launcher.exe"))); Assert.False(File.Exists(Path.Combine(dir,"stale.txt")));
   Assert.False(Directory.Exists(dir+".new")); Assert.False(Directory.Exists(dir+".old"));
+  // A folder that holds other files but no launcher is refused and kept as it is.
+  string other=Directory.CreateDirectory(Path.Combine(home,"docs")).FullName; File.WriteAllText(Path.Combine(other,"thesis.txt"),"");
+  Assert.Equal(1,Setup("/S","/noshortcuts","/norun","/D="+other));
+  Assert.Equal(new[]{Path.Combine(other,"thesis.txt")},Directory.GetFileSystemEntries(other)); Assert.False(Directory.Exists(other+".new"));
  }
  [Fact] public void SilentInstallWithoutNorunStartsLauncherInInstallFolder()
  {
