@@ -1,7 +1,7 @@
 using System; using System.Collections.Generic; using System.ComponentModel; using System.Diagnostics; using System.Drawing; using System.IO; using System.IO.Compression; using System.Linq; using System.Reflection; using System.Runtime.InteropServices; using System.Threading; using System.Windows.Forms; using Microsoft.Win32;
 internal static class Setup
 {
- const string Product="RALLANO Launcher", ExeName="RALLANO Launcher.exe", UninstallKey=@"Software\Microsoft\Windows\CurrentVersion\Uninstall\RallanoLauncher";
+ internal const string Product="RALLANO Launcher", ExeName="RALLANO Launcher.exe", UninstallKey=@"Software\Microsoft\Windows\CurrentVersion\Uninstall\RallanoLauncher";
  static string DefaultDir(){return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Programs",Product);}
  [STAThread] static int Main(string[] args)
  {
@@ -228,7 +228,7 @@ internal sealed class WizardForm : Form
    if(string.Equals(normal,Path.GetPathRoot(dir).TrimEnd('\\'),StringComparison.OrdinalIgnoreCase))throw new Exception("Bitte einen eigenen Programmordner auswählen.");
    // A non-empty folder is accepted only if it already holds the launcher, which allows updating
    // in place.
-   if(Directory.Exists(dir)&&Directory.GetFileSystemEntries(dir).Length>0&&!File.Exists(Path.Combine(dir,"RALLANO Launcher.exe")))throw new Exception("Dieser Ordner enthält andere Dateien. Bitte einen leeren Ordner auswählen.");
+   if(Directory.Exists(dir)&&Directory.GetFileSystemEntries(dir).Length>0&&!File.Exists(Path.Combine(dir,Setup.ExeName)))throw new Exception("Dieser Ordner enthält andere Dateien. Bitte einen leeren Ordner auswählen.");
    var root=Path.GetPathRoot(dir); var drive=new DriveInfo(root);
    if(drive.AvailableFreeSpace<required)throw new Exception("Auf diesem Laufwerk ist nicht genügend Speicher frei.");
   }
