@@ -1,7 +1,7 @@
 using System; using System.Collections.Generic; using System.ComponentModel; using System.Diagnostics; using System.Drawing; using System.IO; using System.IO.Compression; using System.Linq; using System.Reflection; using System.Runtime.InteropServices; using System.Threading; using System.Windows.Forms; using Microsoft.Win32;
 internal static class Setup
 {
- internal const string Product="RALLANO Launcher", ExeName="RALLANO Launcher.exe", UninstallKey=@"Software\Microsoft\Windows\CurrentVersion\Uninstall\RallanoLauncher";
+ const string Product="RALLANO Launcher", ExeName="RALLANO Launcher.exe", UninstallKey=@"Software\Microsoft\Windows\CurrentVersion\Uninstall\RallanoLauncher";
  static string DefaultDir(){return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Programs",Product);}
  [STAThread] static int Main(string[] args)
  {
@@ -27,9 +27,8 @@ internal static class Setup
   foreach(var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(ExeName)))
    try{ if(p.MainModule.FileName.StartsWith(dir,StringComparison.OrdinalIgnoreCase))throw new Exception("Bitte schließe zuerst den RALLANO Launcher.");}
    catch(Win32Exception){}
-  // As in the wizard, a non-empty folder is replaced only if it already holds the launcher: the
-  // moves below delete everything in it, and a silent install skips the wizard's check.
-  if(Directory.Exists(dir)&&Directory.GetFileSystemEntries(dir).Length>0&&!File.Exists(Path.Combine(dir,ExeName)))throw new Exception("Dieser Ordner enthält andere Dateien. Bitte einen leeren Ordner auswählen.");
+  // The moves below delete everything in dir, and a silent install skips the wizard's check.
+  RefuseForeignFolder(dir);
   string parent=Path.GetDirectoryName(dir); Directory.CreateDirectory(parent);
   // Extraction goes to a sibling folder first. Leftovers from an aborted earlier run are removed
   // so the moves below start clean.
@@ -121,6 +120,7 @@ internal static class Setup
   t.InvokeMember("Description",BindingFlags.SetProperty,null,item,new object[]{"Spiele von RALLANO STUDIOS"});
   t.InvokeMember("Save",BindingFlags.InvokeMethod,null,item,null);
  }
+ internal static void RefuseForeignFolder(string dir){if(Directory.Exists(dir)&&Directory.GetFileSystemEntries(dir).Length>0&&!File.Exists(Path.Combine(dir,ExeName)))throw new Exception("Dieser Ordner enthält andere Dateien. Bitte einen leeren Ordner auswählen.");}
  static long DirSize(string dir){return new DirectoryInfo(dir).EnumerateFiles("*",SearchOption.AllDirectories).Sum(f=>f.Length);}
  static void Report(Action<int,string> progress,int pct,string text){if(progress!=null)progress(pct,text);}
 }
@@ -228,7 +228,7 @@ internal sealed class WizardForm : Form
    if(string.Equals(normal,Path.GetPathRoot(dir).TrimEnd('\\'),StringComparison.OrdinalIgnoreCase))throw new Exception("Bitte einen eigenen Programmordner auswählen.");
    // A non-empty folder is accepted only if it already holds the launcher, which allows updating
    // in place.
-   if(Directory.Exists(dir)&&Directory.GetFileSystemEntries(dir).Length>0&&!File.Exists(Path.Combine(dir,Setup.ExeName)))throw new Exception("Dieser Ordner enthält andere Dateien. Bitte einen leeren Ordner auswählen.");
+   Setup.RefuseForeignFolder(dir);
    var root=Path.GetPathRoot(dir); var drive=new DriveInfo(root);
    if(drive.AvailableFreeSpace<required)throw new Exception("Auf diesem Laufwerk ist nicht genügend Speicher frei.");
   }
